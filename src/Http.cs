@@ -29,6 +29,19 @@ namespace PclPglDownloader
         public static readonly HttpClient Client = CreateClient();
 
         /// <summary>
+        /// Mirror roots without trailing slash, read once from PGL_BMCLAPI and PGL_MCIM; with
+        /// neither set, the real mirrors are used.
+        /// </summary>
+        public static readonly string Bmclapi = Root("PGL_BMCLAPI", "https://bmclapi2.bangbang93.com");
+        public static readonly string Mcim = Root("PGL_MCIM", "https://mod.mcimirror.top");
+
+        private static string Root(string name, string dflt)
+        {
+            string v = Environment.GetEnvironmentVariable(name);
+            return string.IsNullOrEmpty(v) ? dflt : v.TrimEnd('/');
+        }
+
+        /// <summary>
         /// Length and depth limits are raised so large manifests and asset indexes stay under the
         /// serializer's caps.
         /// </summary>
@@ -170,13 +183,13 @@ namespace PclPglDownloader
             // Plain replacement of host prefixes. Both the http and https forms of the asset host
             // are covered, and URLs on any other host pass through unchanged.
             return url
-                .Replace("http://resources.download.minecraft.net", "https://bmclapi2.bangbang93.com/assets")
-                .Replace("https://resources.download.minecraft.net", "https://bmclapi2.bangbang93.com/assets")
-                .Replace("https://libraries.minecraft.net", "https://bmclapi2.bangbang93.com/maven")
-                .Replace("https://piston-meta.mojang.com", "https://bmclapi2.bangbang93.com")
-                .Replace("https://piston-data.mojang.com", "https://bmclapi2.bangbang93.com")
-                .Replace("https://launchermeta.mojang.com", "https://bmclapi2.bangbang93.com")
-                .Replace("https://launcher.mojang.com", "https://bmclapi2.bangbang93.com");
+                .Replace("http://resources.download.minecraft.net", Bmclapi + "/assets")
+                .Replace("https://resources.download.minecraft.net", Bmclapi + "/assets")
+                .Replace("https://libraries.minecraft.net", Bmclapi + "/maven")
+                .Replace("https://piston-meta.mojang.com", Bmclapi)
+                .Replace("https://piston-data.mojang.com", Bmclapi)
+                .Replace("https://launchermeta.mojang.com", Bmclapi)
+                .Replace("https://launcher.mojang.com", Bmclapi);
         }
 
         /// <summary>把 Modrinth 的 URL 换成 MCIM 镜像地址。</summary>
@@ -186,9 +199,9 @@ namespace PclPglDownloader
             // The API host maps to a path under the mirror and the rest of the path is kept, so
             // /v2/search becomes /modrinth/v2/search on the mirror.
             return url
-                .Replace("https://cdn.modrinth.com", "https://mod.mcimirror.top")
-                .Replace("https://api.modrinth.com", "https://mod.mcimirror.top/modrinth")
-                .Replace("https://staging-api.modrinth.com", "https://mod.mcimirror.top/modrinth");
+                .Replace("https://cdn.modrinth.com", Mcim)
+                .Replace("https://api.modrinth.com", Mcim + "/modrinth")
+                .Replace("https://staging-api.modrinth.com", Mcim + "/modrinth");
         }
 
         public static string FormatSize(long bytes)

@@ -52,7 +52,7 @@ namespace PclPglDownloader
     /// </summary>
     public static class Modrinth
     {
-        public const string ApiBase = "https://mod.mcimirror.top/modrinth/v2";
+        public static readonly string ApiBase = Http.Mcim + "/modrinth/v2";
 
         public static List<ModProject> Search(string query, string projectType, int limit = 30)
         {

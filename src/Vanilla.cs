@@ -44,7 +44,7 @@ namespace PclPglDownloader
     /// <summary>原版 Minecraft 下载：版本清单、文件清单、资源索引。</summary>
     public static class Vanilla
     {
-        public const string ManifestUrl = "https://bmclapi2.bangbang93.com/mc/game/version_manifest_v2.json";
+        public static readonly string ManifestUrl = Http.Bmclapi + "/mc/game/version_manifest_v2.json";
 
         /// <summary>
         /// The token is checked only between entries; the manifest request itself goes through the
@@ -85,7 +85,7 @@ namespace PclPglDownloader
             Directory.CreateDirectory(versionDir);
 
             if (log != null) log("读取版本信息：" + versionId);
-            string json = Http.GetString("https://bmclapi2.bangbang93.com/version/" + versionId + "/json");
+            string json = Http.GetString(Http.Bmclapi + "/version/" + versionId + "/json");
             // The JSON is written before parsing, so a document that then fails to parse is still
             // left on disk.
             File.WriteAllText(Path.Combine(versionDir, versionId + ".json"), json, new System.Text.UTF8Encoding(false));
@@ -112,7 +112,7 @@ namespace PclPglDownloader
             }
             else
             {
-                items.Add(new DlItem("https://bmclapi2.bangbang93.com/version/" + versionId + "/client", Path.Combine(versionDir, versionId + ".jar"), null, -1, versionId + ".jar"));
+                items.Add(new DlItem(Http.Bmclapi + "/version/" + versionId + "/client", Path.Combine(versionDir, versionId + ".jar"), null, -1, versionId + ".jar"));
             }
 
             // 2. 支持库
@@ -178,7 +178,7 @@ namespace PclPglDownloader
                             // The hash doubles as the expected SHA1, so every asset is verified.
                             // The URL is built on the mirror directly rather than taken from the
                             // index.
-                            items.Add(new DlItem("https://bmclapi2.bangbang93.com/assets/" + sub + "/" + hash, local, hash, size, "资源 " + kv.Key));
+                            items.Add(new DlItem(Http.Bmclapi + "/assets/" + sub + "/" + hash, local, hash, size, "资源 " + kv.Key));
                             nAsset++;
                         }
                     }
@@ -246,7 +246,7 @@ namespace PclPglDownloader
                         string local = UnderDir(Path.Combine(mcDir, "libraries"), rel);
                         if (local != null)
                         {
-                            items.Add(new DlItem("https://bmclapi2.bangbang93.com/maven/" + rel, local, null, -1, parts[1] + "-" + cls));
+                            items.Add(new DlItem(Http.Bmclapi + "/maven/" + rel, local, null, -1, parts[1] + "-" + cls));
                             n++;
                         }
                     }

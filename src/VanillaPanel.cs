@@ -108,7 +108,9 @@ namespace PclPglDownloader
             lvVersions.Margin = new Padding(8, 4, 8, 4);
             center.Controls.Add(lvVersions, 0, 0);
 
-            Panel optionsPanel = new Panel { Dock = DockStyle.Fill, Margin = new Padding(8, 0, 8, 4) };
+            // Width is the one the row below is laid out for, so the right anchors keep the browse
+            // button at the right end when the panel fills its cell.
+            Panel optionsPanel = new Panel { Dock = DockStyle.Fill, Margin = new Padding(8, 0, 8, 4), Width = 612 };
             optionsPanel.Controls.Add(Ui.Label("下载到：", new Point(2, 16)));
             txtDir.SetBounds(66, 12, 460, 24);
             txtDir.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;

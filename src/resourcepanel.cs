@@ -123,7 +123,9 @@ namespace PclPglDownloader
             right.Controls.Add(Ui.Label("可用文件（双击直接下载）", new Point(0, 0), false), 0, 0);
             right.Controls.Add(lvFiles, 0, 1);
 
-            Panel dir = new Panel { Dock = DockStyle.Fill };
+            // Width is the one the row below is laid out for, so the right anchors keep the browse
+            // button at the right end when the panel fills its cell.
+            Panel dir = new Panel { Dock = DockStyle.Fill, Width = 444 };
             dir.Controls.Add(Ui.Label("保存到：", new Point(0, 14), false));
             txtDir.SetBounds(60, 10, 300, 24);
             txtDir.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
