@@ -35,7 +35,6 @@ namespace MirrorStub
 
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
-        private readonly HashSet<string> jsonPaths = new HashSet<string>();
         private readonly List<Dictionary<string, object>> hits = new List<Dictionary<string, object>>();
 
         public StubServer(string cataloguePath, int port)
@@ -67,11 +66,6 @@ namespace MirrorStub
             new Thread(Loop) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            listener.Close();
-        }
-
         private void Loop()
         {
             while (true)
@@ -95,13 +89,12 @@ namespace MirrorStub
             else if (!files.TryGetValue(path, out body))
             {
                 status = 404;
-                body = Encoding.UTF8.GetBytes("{\"error\":\"not_found\",\"description\":\"" + path.Replace("\"", "") + "\"}");
+                body = Encoding.UTF8.GetBytes("{\"error\":\"not_found\"}");
             }
             Log(status + " " + raw);
             try
             {
                 ctx.Response.StatusCode = status;
-                ctx.Response.ContentType = status != 200 || jsonPaths.Contains(path) || q >= 0 ? "application/json; charset=utf-8" : "application/octet-stream";
                 ctx.Response.ContentLength64 = body.Length;
                 ctx.Response.OutputStream.Write(body, 0, body.Length);
                 ctx.Response.Close();
@@ -123,15 +116,15 @@ namespace MirrorStub
                 string id = Str(v, "id");
                 byte[] json = Json(VersionJson(v));
                 string url = "https://piston-meta.mojang.com/v1/packages/" + Sha1(json) + "/" + id + ".json";
-                Put("/version/" + id + "/json", json, true);
-                Put(Local(url), json, true);
+                files["/version/" + id + "/json"] = json;
+                files[Local(url)] = json;
                 manifest.Add(new Dictionary<string, object>
                 {
                     { "id", id }, { "type", Str(v, "type") }, { "url", url },
                     { "time", Str(v, "releaseTime") }, { "releaseTime", Str(v, "releaseTime") }, { "sha1", Sha1(json) }
                 });
             }
-            Put("/mc/game/version_manifest_v2.json", Json(new Dictionary<string, object> { { "versions", manifest } }), true);
+            files["/mc/game/version_manifest_v2.json"] = Json(new Dictionary<string, object> { { "versions", manifest } });
         }
 
         private Dictionary<string, object> VersionJson(object v)
@@ -139,8 +132,8 @@ namespace MirrorStub
             string id = Str(v, "id");
             byte[] jar = Make("client " + id);
             string jarUrl = "https://piston-data.mojang.com/v1/objects/" + Sha1(jar) + "/client.jar";
-            Put(Local(jarUrl), jar, false);
-            Put("/version/" + id + "/client", jar, false);
+            files[Local(jarUrl)] = jar;
+            files["/version/" + id + "/client"] = jar;
 
             List<object> libraries = new List<object>();
             foreach (object lib in Arr(Get(v, "libraries")))
@@ -161,13 +154,13 @@ namespace MirrorStub
                 {
                     byte[] b = Make((string)a);
                     string hash = Sha1(b);
-                    Put("/assets/" + hash.Substring(0, 2) + "/" + hash, b, false);
+                    files["/assets/" + hash.Substring(0, 2) + "/" + hash] = b;
                     objects[(string)a] = new Dictionary<string, object> { { "hash", hash }, { "size", b.Length } };
                 }
                 string indexId = Str(v, "assetIndex", id);
                 byte[] index = Json(new Dictionary<string, object> { { "objects", objects } });
                 string indexUrl = "https://piston-meta.mojang.com/v1/packages/" + Sha1(index) + "/" + indexId + ".json";
-                Put(Local(indexUrl), index, true);
+                files[Local(indexUrl)] = index;
                 Dictionary<string, object> assetIndex = Download(index, indexUrl, null);
                 assetIndex["id"] = indexId;
                 root["assetIndex"] = assetIndex;
@@ -214,7 +207,7 @@ namespace MirrorStub
         {
             byte[] b = Make(path);
             string url = "https://libraries.minecraft.net/" + path;
-            Put(Local(url), b, false);
+            files[Local(url)] = b;
             return Download(b, url, path);
         }
 
@@ -256,7 +249,7 @@ namespace MirrorStub
                     {
                         byte[] b = Make(pid + "/" + vid + "/" + f);
                         string url = "https://cdn.modrinth.com/data/" + pid + "/versions/" + vid + "/" + f;
-                        Put(Local(url), b, false);
+                        files[Local(url)] = b;
                         fileList.Add(new Dictionary<string, object>
                         {
                             { "hashes", new Dictionary<string, object> { { "sha1", Sha1(b) } } }, { "url", url },
@@ -270,7 +263,7 @@ namespace MirrorStub
                         { "loaders", Arr(Get(v, "loaders")) }, { "files", fileList }
                     });
                 }
-                Put("/modrinth/v2/project/" + pid + "/version", Json(versions), true);
+                files["/modrinth/v2/project/" + pid + "/version"] = Json(versions);
             }
         }
 
@@ -341,12 +334,6 @@ namespace MirrorStub
             string prefix;
             HostPaths.TryGetValue(u.Host, out prefix);
             return prefix + Uri.UnescapeDataString(u.AbsolutePath);
-        }
-
-        private void Put(string path, byte[] body, bool json)
-        {
-            files[path] = body;
-            if (json) jsonPaths.Add(path);
         }
 
         private static byte[] Json(object o)
