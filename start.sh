@@ -20,5 +20,3 @@ done
 echo "stand-in mirror on http://127.0.0.1:$port (log: $log)"
 export PGL_BMCLAPI=http://127.0.0.1:$port PGL_MCIM=http://127.0.0.1:$port PATH="$PWD/stubs:$PATH"
 mono src/bin/Debug/net48/PclPglDownloader.exe "$@"
-code=$?
-exit $code

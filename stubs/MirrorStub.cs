@@ -115,13 +115,14 @@ namespace MirrorStub
             {
                 string id = Str(v, "id");
                 byte[] json = Json(VersionJson(v));
-                string url = "https://piston-meta.mojang.com/v1/packages/" + Sha1(json) + "/" + id + ".json";
+                string sha1 = Sha1(json);
+                string url = "https://piston-meta.mojang.com/v1/packages/" + sha1 + "/" + id + ".json";
                 files["/version/" + id + "/json"] = json;
                 files[Local(url)] = json;
                 manifest.Add(new Dictionary<string, object>
                 {
                     { "id", id }, { "type", Str(v, "type") }, { "url", url },
-                    { "time", Str(v, "releaseTime") }, { "releaseTime", Str(v, "releaseTime") }, { "sha1", Sha1(json) }
+                    { "time", Str(v, "releaseTime") }, { "releaseTime", Str(v, "releaseTime") }, { "sha1", sha1 }
                 });
             }
             files["/mc/game/version_manifest_v2.json"] = Json(new Dictionary<string, object> { { "versions", manifest } });
