@@ -55,9 +55,9 @@ namespace PclPglDownloader
             int done = 0;
             int failed = 0;
             SemaphoreSlim gate = new SemaphoreSlim(threads);
+            List<Task> tasks = new List<Task>();
             try
             {
-                List<Task> tasks = new List<Task>();
                 foreach (DlItem item in items)
                 {
                     // Waiting before each task starts pauses the loop once threads jobs are
@@ -69,10 +69,10 @@ namespace PclPglDownloader
                         {
                             await DownloadOneAsync(item, log, ct).ConfigureAwait(false);
                         }
-                        catch (OperationCanceledException)
+                        catch (OperationCanceledException) when (ct.IsCancellationRequested)
                         {
                             // Cancellation is not counted as a failure; it faults the task and
-                            // surfaces from WhenAll.
+                            // surfaces from WhenAll. A timeout of the shared client is a failure.
                             throw;
                         }
                         catch (Exception ex)
@@ -104,6 +104,9 @@ namespace PclPglDownloader
             }
             finally
             {
+                // Jobs still running when a cancellation ends the loop release the gate as they
+                // end, so it is disposed only after them; the cancellation already thrown goes on.
+                try { await Task.WhenAll(tasks).ConfigureAwait(false); } catch { }
                 gate.Dispose();
             }
             return failed;
@@ -151,15 +154,16 @@ namespace PclPglDownloader
                     File.Move(tmp, item.Path);
                     return;
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     throw;
                 }
                 catch (Exception ex)
                 {
                     last = ex;
-                    // A failed or rejected temp file is removed before the next attempt; errors
-                    // while deleting it are ignored.
+                    // A timeout of the shared client is retried like any other failure. A failed or
+                    // rejected temp file is removed before the next attempt; errors while deleting
+                    // it are ignored.
                     try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
                     // Waits 400 ms and then 800 ms between the three attempts.
                     if (attempt < 3) await Task.Delay(400 * attempt, ct).ConfigureAwait(false);

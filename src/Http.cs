@@ -83,7 +83,7 @@ namespace PclPglDownloader
             Exception last = null;
             // Up to three attempts, with waits of 500 ms and then 1000 ms between them.
             // Cancellation is checked before each attempt and rethrown at once rather than
-            // retried.
+            // retried; a timeout of the shared client, with ct not cancelled, is retried.
             for (int attempt = 1; attempt <= 3; attempt++)
             {
                 ct.ThrowIfCancellationRequested();
@@ -103,7 +103,7 @@ namespace PclPglDownloader
                         return Encoding.UTF8.GetString(bytes);
                     }
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     throw;
                 }

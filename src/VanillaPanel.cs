@@ -289,7 +289,7 @@ namespace PclPglDownloader
                     Log("✔ 可以直接用启动器打开该 .minecraft 目录了。");
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cts.IsCancellationRequested)
             {
                 Log("已取消。");
                 lblStatus.Text = "已取消";

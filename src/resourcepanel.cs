@@ -53,6 +53,8 @@ namespace PclPglDownloader
         /// finds the same id, so no new request is made.
         /// </summary>
         private string loadedProjectId = "";  // 已加载文件列表的项目 id，用于避免重复请求
+        /// <summary>Counts file-list loads, so a load that a later one replaced drops its result.</summary>
+        private int filesLoad;
 
         public ResourcePanel(string projectType, string noun)
         {
@@ -237,11 +239,14 @@ namespace PclPglDownloader
             // The id is recorded before the await, so selection events raised while the request is
             // pending do not start a second load of the same project.
             loadedProjectId = p.Id;
+            int load = ++filesLoad;
             lvFiles.Items.Clear(); currentFiles.Clear();
             try
             {
                 Log("读取 " + p.Title + " 的文件列表…");
                 List<ModFile> files = await Task.Run(() => Modrinth.GetFiles(p.Id));
+                // Another selection or a new search since the request began owns the list now.
+                if (load != filesLoad || loadedProjectId != p.Id) return;
                 currentFiles.AddRange(files);
                 foreach (ModFile f in files)
                 {

@@ -108,6 +108,20 @@ namespace PclPglDownloader.Tests
         }
 
         [Fact]
+        public async Task ATimedOutAnswer_IsTriedAgain_NotTakenForCancellation()
+        {
+            ManualResetEventSlim held = Stand.Hold("/mc/game/version_manifest_v2.json");
+            try { Assert.Equal(13, Vanilla.GetVersions(CancellationToken.None).Count); }
+            finally { held.Set(); }
+
+            string jar = Path.Combine(Stand.NewDir(), "client.jar");
+            held = Stand.Hold("/version/1.21.4/client");
+            try { Assert.Equal(0, await DownloadEngine.RunAsync(new[] { new DlItem(Http.Bmclapi + "/version/1.21.4/client", jar) }, 1, null, null, CancellationToken.None)); }
+            finally { held.Set(); }
+            Assert.True(File.Exists(jar));
+        }
+
+        [Fact]
         public void Search_FiltersByTypeAndKeyword_MostDownloadedFirst()
         {
             Assert.Equal(new[] { "Complementary Glow", "Soft Lite" },

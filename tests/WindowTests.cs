@@ -76,6 +76,63 @@ namespace PclPglDownloader.Tests
         }
 
         [Fact]
+        public void VanillaTab_TimedOutVersionJson_IsShownAsAFailure()
+        {
+            OnForm(new string[0], async form =>
+            {
+                VanillaPanel panel = All<VanillaPanel>(form).Single();
+                await Until(() => All<ListView>(panel).Single().Items.Count > 0, "the version list");
+                All<TextBox>(panel).Single().Text = Stand.NewDir();
+                Label status = All<Label>(panel).Single(l => l.Dock == DockStyle.Top);
+                ManualResetEventSlim held = Stand.Hold("/version/1.21.4/json", 3);
+                try
+                {
+                    Button(panel, "开始下载所选版本").PerformClick();
+                    await Until(() => status.Text == "下载失败" || status.Text == "已取消", "the download's end");
+                }
+                finally { held.Set(); }
+                Assert.Equal("下载失败", status.Text);
+            });
+        }
+
+        [Fact]
+        public void ResourceTab_DropsAFileListThatArrivesAfterAnotherSelectionOrANewSearch()
+        {
+            OnForm(new string[0], async form =>
+            {
+                All<TabControl>(form).Single().SelectedIndex = 1;
+                ResourcePanel panel = All<ResourcePanel>(form).First();
+                TextBox query = All<TextBox>(panel).Single(t => (t.Anchor & AnchorStyles.Right) == 0);
+                ListView results = All<ListView>(panel).Single(l => l.Columns[0].Text == "名称");
+                ListView files = All<ListView>(panel).Single(l => l.Columns[0].Text == "版本");
+                query.Text = "complementary";
+                ManualResetEventSlim held = Stand.Hold("/modrinth/v2/project/cmpGlow1/version");
+                try
+                {
+                    Button(panel, "搜索光影").PerformClick();
+                    await Until(() => results.Items.Count == 2, "the results");
+                    results.Items[1].Selected = true;
+                    await Until(() => files.Items.Count > 0, "the second project's files");
+                }
+                finally { held.Set(); }
+                await Task.Delay(1000);
+                Assert.Equal(new[] { "1.3" }, Ids(files));
+
+                held = Stand.Hold("/modrinth/v2/project/cmpGlow1/version");
+                try
+                {
+                    results.Items[0].Selected = true;
+                    query.Text = "no such shader";
+                    Button(panel, "搜索光影").PerformClick();
+                    await Until(() => Button(panel, "搜索光影").Enabled, "the new search");
+                }
+                finally { held.Set(); }
+                await Task.Delay(1000);
+                Assert.Empty(files.Items);
+            });
+        }
+
+        [Fact]
         public void BrowseButtons_ShowAtTheRightEndOfTheirRows_AfterTheirTextBoxes()
         {
             OnForm(new string[0], async form =>
