@@ -91,16 +91,9 @@ namespace PclPglDownloader
                         }
                     }, ct));
                 }
-                try
-                {
-                    // Only cancellation can surface here, because other errors were already
-                    // absorbed inside each task.
-                    await Task.WhenAll(tasks).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException)
-                {
-                    throw;
-                }
+                // Only cancellation can surface here, because other errors were already
+                // absorbed inside each task.
+                await Task.WhenAll(tasks).ConfigureAwait(false);
             }
             finally
             {

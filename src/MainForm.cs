@@ -7,7 +7,6 @@
  * demo mode.
  */
 using System;
-using System.Windows;
 using System.Windows.Forms;
 using System.Drawing;
 

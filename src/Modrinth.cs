@@ -7,7 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 
 namespace PclPglDownloader
 {

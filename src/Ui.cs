@@ -39,10 +39,9 @@ namespace PclPglDownloader
         /// </summary>
         public static Button PrimaryButton(string text, Point p, Size size)
         {
-            Button b = new Button { Text = text, Location = p, Size = size,
+            return new Button { Text = text, Location = p, Size = size,
                 BackColor = Accent, ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat };
-            return b;
         }
 
         /// <summary>

@@ -7,6 +7,7 @@
  * overlapping. Log is the one sink for messages and can be called from any thread.
  */
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Threading;
@@ -43,7 +44,7 @@ namespace PclPglDownloader
         /// Holds the complete, unfiltered list. It is replaced as a whole after each successful
         /// fetch and kept unchanged when a fetch fails.
         /// </summary>
-        System.Collections.Generic.List<McVersion> allVersions = new System.Collections.Generic.List<McVersion>();
+        List<McVersion> allVersions = new List<McVersion>();
 
         public VanillaPanel()
         {
@@ -174,7 +175,7 @@ namespace PclPglDownloader
             Log("正在从 BMCLAPI 获取版本列表…");
             try
             {
-                var versions = await Task.Run(new Func<System.Collections.Generic.List<McVersion>>(delegate { return Vanilla.GetVersions(default(CancellationToken)); }));
+                var versions = await Task.Run(() => Vanilla.GetVersions(default(CancellationToken)));
                 allVersions = versions;
                 FillVersions();
                 Log("获取成功，共 " + versions.Count + " 个版本。");
@@ -256,7 +257,7 @@ namespace PclPglDownloader
             {
                 // Log can be called from any thread, so it is passed straight in as the progress
                 // callback for building the file list.
-                var files = await Task.Run(new Func<System.Collections.Generic.List<DlItem>>(delegate { return Vanilla.BuildFileList(ver.Id, dir, chkLibs.Checked, chkAssets.Checked, new Action<string>(Log), cts.Token); }), cts.Token);
+                var files = await Task.Run(() => Vanilla.BuildFileList(ver.Id, dir, chkLibs.Checked, chkAssets.Checked, Log, cts.Token), cts.Token);
                 long knownBytes = 0;
                 // Files with a size of zero or less are left out. For example, sizes 100, 0 and 50
                 // give 150, which is why the log describes the total as approximate.
@@ -265,8 +266,8 @@ namespace PclPglDownloader
                 lblStatus.Text = "准备下载 " + files.Count + " 个文件";
                 // The progress callback may arrive on worker threads, so each update is posted to
                 // the UI thread with BeginInvoke.
-                int failed = await DownloadEngine.RunAsync(files, 16, new Action<string>(Log),
-                    new Action<int, int>((done, total) =>
+                int failed = await DownloadEngine.RunAsync(files, 16, Log,
+                    (done, total) =>
                     {
                         BeginInvoke(new Action(delegate
                         {
@@ -277,7 +278,7 @@ namespace PclPglDownloader
                             pb.Value = Math.Min(total, done);
                             lblStatus.Text = "已完成 " + done + " / " + total + " 个文件";
                         }));
-                    }),
+                    },
                     cts.Token);
                 sw.Stop();
                 Log("下载结束：失败 " + failed + " 个，用时 " + sw.Elapsed.TotalSeconds.ToString("0.0") + " 秒。");
