@@ -34,7 +34,7 @@ namespace PclPglDownloader
             status.Items.Add(new ToolStripStatusLabel { Spring = true, Text = "" });
             status.Items.Add(new ToolStripStatusLabel("v1.0 · devuser"));
 
-            Panel header = new Panel { Dock = DockStyle.Top, Height = 62, BackColor = Color.FromArgb(0, 120, 215) };
+            Panel header = new Panel { Dock = DockStyle.Top, Height = 62, BackColor = Ui.Accent };
             Label title = new Label
             {
                 Text = "我的世界 PCL PGL 特别版下载器",
@@ -47,7 +47,7 @@ namespace PclPglDownloader
             {
                 Text = "原版游戏 · 光影 · 资源包 · 整合包　国内镜像加速下载",
                 ForeColor = Color.FromArgb(220, 236, 255),
-                Font = new Font("Microsoft YaHei UI", 9F),
+                Font = Ui.FontMain,
                 AutoSize = true,
                 Location = new Point(19, 40)
             };
