@@ -55,12 +55,12 @@ namespace PclPglDownloader
             try
             {
                 log("== 1. 版本清单（BMCLAPI） ==");
-                List<McVersion> mc = Vanilla.GetVersions(System.Threading.CancellationToken.None);
-                log("版本总数：" + mc.Count);
-                foreach (McVersion v in mc.Take(5))
+                List<McVersion> versions = Vanilla.GetVersions(System.Threading.CancellationToken.None);
+                log("版本总数：" + versions.Count);
+                foreach (McVersion v in versions.Take(5))
                     log("  " + v.Id + "  " + v.TypeText + "  " + v.ReleaseTime);
                 // Fewer than ten versions is taken as a broken or truncated manifest.
-                if (mc.Count < 10) code = 1;
+                if (versions.Count < 10) code = 1;
 
                 log("== 2. 光影搜索（MCIM / Modrinth） ==");
                 List<ModProject> shaders = Modrinth.Search("complementary", "shader", 3);
@@ -77,10 +77,10 @@ namespace PclPglDownloader
                 if (packs.Count == 0) code = 3;
 
                 log("== 4. 整合包搜索 ==");
-                List<ModProject> packs2 = Modrinth.Search("", "modpack", 3);
-                foreach (ModProject m in packs2)
+                List<ModProject> modpacks = Modrinth.Search("", "modpack", 3);
+                foreach (ModProject m in modpacks)
                     log("  " + m.Title + " / " + m.Author);
-                if (packs2.Count == 0) code = 4;
+                if (modpacks.Count == 0) code = 4;
 
                 // Steps 5 and 6 depend on the first shader hit; with no hits they are skipped and
                 // code stays 2.
@@ -114,11 +114,11 @@ namespace PclPglDownloader
                 }
 
                 log("== 7. 原版文件清单（仅支持库，1.21.4） ==");
-                string mc0 = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "_selftest_mc");
-                System.IO.Directory.CreateDirectory(mc0);
+                string mcDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "_selftest_mc");
+                System.IO.Directory.CreateDirectory(mcDir);
                 // Libraries on, assets off. This already fetches the version JSON over the network
                 // and writes it under _selftest_mc.
-                List<DlItem> vanilla = Vanilla.BuildFileList("1.21.4", mc0, true, false, log, System.Threading.CancellationToken.None);
+                List<DlItem> vanilla = Vanilla.BuildFileList("1.21.4", mcDir, true, false, log, System.Threading.CancellationToken.None);
                 log("需要下载：" + vanilla.Count + " 个文件");
                 long vanillaBytes = 0;
                 foreach (DlItem d in vanilla)
@@ -134,7 +134,7 @@ namespace PclPglDownloader
                     // Progress is logged only at multiples of 20 finished items, e.g. 20/85 and
                     // 40/85. The final count appears only when the total is itself a multiple of
                     // 20.
-                    int fail = DownloadEngine.RunAsync(vanilla, 16, log, delegate(int d, int t2) { if (d % 20 == 0) log("  进度 " + d + "/" + t2); }, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+                    int fail = DownloadEngine.RunAsync(vanilla, 16, log, delegate(int d, int total) { if (d % 20 == 0) log("  进度 " + d + "/" + total); }, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
                     sw.Stop();
                     log("失败 " + fail + " 个，用时 " + sw.Elapsed.TotalSeconds.ToString("0.0") + " 秒");
                     int miss = 0;
